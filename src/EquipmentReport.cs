@@ -8,6 +8,8 @@ public class EquipmentItem { public string prefab, rarity; public int quality; p
 public class EquipmentReport { public string integration; public EquipmentItem[] items; }
 
 public static class EquipmentRules {
+    /// <summary>Non-empty text of at most max characters, with no control characters or angle brackets.</summary>
+    public static bool SafeText(string text, int max) => !string.IsNullOrEmpty(text) && text.Length <= max && text.All(c => !char.IsControl(c) && c != '<' && c != '>');
     /// <summary>
     /// Every field is checked, so a single bad item or effect rejects the whole report.
     /// </summary>

@@ -212,8 +212,8 @@ namespace VikingStoryteller
                 // Reject the whole report if any change shrinks a counter, jumps by more than
                 // 1,000,000, or carries a timestamp below zero, out of order, or over two seconds
                 // ahead of server game time.
-                if (report.changes.Any(x => x.after < x.before || x.after - x.before > 1000000 || x.firstObserved < 0 || x.lastObserved < x.firstObserved || x.lastObserved > gameTime + 2)) { rejected++; return; }
-                if (env.workVersion == 1 && env.work.Any(x => x.experience <= 0 || x.experience > 1000000 || x.firstObserved < 0 || x.lastObserved < x.firstObserved || x.lastObserved > gameTime + 2)) { rejected++; return; }
+                if (report.changes.Any(x => x.increases < x.decreases || x.increases - x.decreases > 1000000 || x.firstTime < 0 || x.lastTime < x.firstTime || x.lastTime > gameTime + 2)) { rejected++; return; }
+                if (env.workVersion == 1 && env.work.Any(x => x.count <= 0 || x.count > 1000000 || x.firstTime < 0 || x.lastTime < x.firstTime || x.lastTime > gameTime + 2)) { rejected++; return; }
                 // An empty change list is accepted only when it carries a work payload, which may
                 // be an empty heartbeat.
                 if (report.changes.Length == 0 && env.workVersion == 0) { rejected++; return; }
@@ -268,7 +268,7 @@ namespace VikingStoryteller
                 weapon = weapon?.m_dropPrefab == null ? null : Clean(weapon.m_dropPrefab.name), weaponQuality = weapon == null ? 0 : weapon.m_quality,
                 dead = p.IsDead(), sleeping = p.IsSleeping(), swimming = p.IsSwimming(), running = p.IsRunning(), aboard = p.IsAttachedToShip(), encumbered = p.IsEncumbered(),
                 skills = p.GetSkills().GetSkillList().Where(s => s.m_level > 0f).Take(128).Select(s => new SkillSnapshot { name = Clean(s.m_skill.ToString()), level = s.m_level }).ToArray(),
-                foods = p.GetFoods().Take(16).Where(f => !string.IsNullOrEmpty(f.m_name) && f.m_time > 0f).Select(f => new FoodSnapshot { name = Clean(f.m_name), remainingSeconds = Math.Max(0f, f.m_time), remainingHealth = Math.Max(0f, f.m_health) }).ToArray() };
+                foods = p.GetFoods().Take(16).Where(f => !string.IsNullOrEmpty(f.m_name) && f.m_time > 0f).Select(f => new FoodSnapshot { prefab = Clean(f.m_name), remainingSeconds = Math.Max(0f, f.m_time), remainingHealth = Math.Max(0f, f.m_health) }).ToArray() };
             // While AFK the interval is the larger of the two settings, so an AFK interval below
             // the normal one never speeds sampling up.
             nextSnapshot = Time.realtimeSinceStartup + (activityClock.afk ? Math.Max(snapshotSeconds.Value, afkSnapshotSeconds.Value) : snapshotSeconds.Value);

@@ -274,7 +274,7 @@ namespace VikingStoryteller
         if (feeder is ZDOID && (ZDOID)feeder!=ZDOID.None) return;
         // The peer id passed in must map to a known roster entry; a request from an unknown peer
         // is not recorded.
-        var actor = p.roster.Values.FirstOrDefault(e=>e.socket!=null && e.socket.GetHostPeerID()==__2);
+        var actor = p.roster.Values.FirstOrDefault(e=>e.owner==__2);
         if (actor==null) return;
         int w=Convert.ToInt32(LedgerMember(__0,"W")), h=Convert.ToInt32(LedgerMember(__0,"H"));
         var before = p.BestServerSnapshot(__1,w,h); if (before==null) return;

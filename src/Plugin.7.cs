@@ -59,7 +59,8 @@ namespace VikingStoryteller
 	            public string operation;
 	            public bool automated; public bool serverObserved;
 	            public long actorPeer;
-	            public bool ownerTransaction;
+	            public bool ownerTransaction, committed;
+	            public ZDO serverChest; public int serverWidth, serverHeight;
 	            public string integration; public string transaction;
 	            public LedgerScope previous;
 	            public Dictionary<string, LedgerStack> beforeFrom;
@@ -209,7 +210,7 @@ namespace VikingStoryteller
             }
             // With a transaction id, the key is built from its content instead of the random
             // report id. The same move reported by two observers then collapses to one event.
-            var key = r.id; if (r.transaction != null) key = r.integration + ":" + r.player + ":" + r.transaction + ":" + r.from.id + ":" + r.to.id + ":" + string.Join(",", r.items.Select(changed => changed.name + ":" + changed.quantity));
+            var key = r.id; if (r.transaction != null) key = r.integration + ":" + r.player + ":" + r.transaction + ":" + r.from.id + ":" + r.to.id + ":" + string.Join(",", r.items.Select(changed => changed.fingerprint + ":" + changed.quantity));
             // Duplicates return silently. They are neither counted as rejected nor as accepted.
             if (ledgerSeen.ContainsKey(key)) return; ledgerSeen[key] = r.gameTime;
             if (lootModel != null && r.operation == "player_drop") lootModel.PlayerDrop(r, actor);

@@ -32,7 +32,7 @@ public partial class Plugin : BaseUnityPlugin {
  long healthAccepted;long activityAccepted;
  DateTime lastInputTimer;
  static readonly System.Reflection.FieldInfo LastHit=AccessTools.Field(typeof(Character),"m_lastHit");
- static readonly System.Reflection.FieldInfo RawProfileStats=AccessTools.Field(typeof(Player),"m_profileData");
+ static readonly System.Reflection.FieldInfo RawProfileStats=AccessTools.Field(typeof(PlayerProfile),"m_profileData");
  static readonly Dictionary<string,string> NamedStatFields=new Dictionary<string,string>{
   {"distanceTraveled","m_distanceTraveled"},{"jumps","m_jumps"},{"deaths","m_deaths"},{"upgrades","m_timesCraftedItems"},
   {"longestLife","m_longestPlayerSurvival"},{"skeletonKills","m_skeletonKills"},{"blobKills","m_blobKills"},
@@ -58,7 +58,7 @@ public partial class Plugin : BaseUnityPlugin {
  ConfigEntry<int> snapshotSeconds,afkSnapshotSeconds;bool lastSnapshotAfk;
  float nextSnapshotCheck,nextSnapshot;
  string lastSnapshotBiome,lastSnapshotPlayer;
- static readonly string[] PeriodKeys={"day","week","month","year","all"};
+ static readonly string[] PeriodKeys={"today","week","all"};
  long snapshotSequence,snapshotsAccepted;
  PlayerSnapshot localPreviousSnapshot;
  string localSnapshotName,localEquipmentPlayer;

@@ -65,7 +65,7 @@ namespace VikingStoryteller
     }
     public class RetentionOptions { public int detailDays=7, eventDays=30, archiveDays=30; public long detailBytes=64L<<20, eventBytes=64L<<20, archiveBytes=128L<<20; }
     public class RetentionResult { public int compressed, expired; public long rawBytes, archiveBytes; public string checkedUtc; }
-    public static class Retention {
+    public static class RetentionEngine {
         public static void AtomicText(string path, string text) {
             var temporary = path + ".tmp"; File.WriteAllText(temporary, text);
             // File.Replace needs an existing target, so the first write moves the temporary file
@@ -87,6 +87,9 @@ namespace VikingStoryteller
             // data was written, not from when it was compressed.
             File.SetLastWriteTimeUtc(archive, File.GetLastWriteTimeUtc(path));
             File.Delete(path);
+        }
+        public static RetentionResult ApplyObject(string directory, string world, RetentionOptions options, TelemetryState state, DateTime checkpointUtc) {
+            return Run(directory, world, Newtonsoft.Json.JsonConvert.SerializeObject(state), checkpointUtc, DateTime.UtcNow, options);
         }
         public static RetentionResult Run(string directory, string world, string ledgerJson, DateTime checkpointUtc, DateTime now, RetentionOptions options) {
             // The world must round-trip as a canonical integer (for example "-5" passes, while

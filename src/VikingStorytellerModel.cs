@@ -208,7 +208,7 @@ namespace VikingStoryteller {
     }
     public class SkillSnapshot { public string name; public double level; }
     public class SkillChange { public string name; public double before, after; }
-    public class FoodSnapshot { public string prefab; public double remainingSeconds; }
+    public class FoodSnapshot { public string prefab; public double remainingSeconds, remainingHealth; }
     public class PlayerSnapshot { public string player,biome,weapon; public double gameTime,health,maxHealth,stamina,maxStamina,eitr,maxEitr,armor,carryWeight,maxCarryWeight; public float x,y,z; public int comfort, weaponQuality; public bool dead,sleeping,swimming,running,aboard,encumbered; public SkillSnapshot[] skills; public FoodSnapshot[] foods; }
     public class SnapshotContext { public string scope="Sampled current state, not lifetime progress. Skill changes are differences between nearby reports in the same connection; cause is unknown."; public bool baseline; public double gapSeconds; public SkillChange[] skillChanges; }
     public class BiomeTransition { public string from,to; public double intervalSeconds; }

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using VikingStoryteller;
+using Object = UnityEngine.Object;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>A test's own stand-in world and config folder, with the plug-in loaded as BepInEx loads it. Disposing destroys the plug-in.</summary>
+sealed class GameHost : IDisposable {
+    public readonly string root, dir;
+    public readonly Player player;
+    public Plugin plugin;
+    readonly StringWriter log = new StringWriter();
+    readonly TextWriter console = Console.Out;
+
+    public GameHost(bool server = true, long session = 1, string root = null) {
+        this.root = root ?? Path.Combine(Path.GetTempPath(), "vs-test-" + Guid.NewGuid().ToString("N"));
+        Paths.ConfigPath = this.root;
+        dir = Path.Combine(this.root, "VikingStoryteller");
+        player = Scene.Start(server, session);
+        Console.SetOut(log);
+    }
+    public GameHost Load() { plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>(); return this; }
+    public string Log => log.ToString();
+    public string World => WorldGenerator.instance.m_world.m_uid.ToString();
+    public void Run(float seconds) { Loop.Run(seconds); }
+    /// <summary>Checkpoints are written in the background: plays on until the condition holds, for at most five real seconds.</summary>
+    public void RunUntil(Func<bool> done) {
+        for (var watch = System.Diagnostics.Stopwatch.StartNew(); !done() && watch.ElapsedMilliseconds < 5000; System.Threading.Thread.Sleep(5)) Loop.Step(0.25f);
+    }
+    public string PathOf(string name) { return Path.Combine(dir, name.Replace("<world>", World)); }
+    public JObject Json(string name) { return JObject.Parse(File.ReadAllText(PathOf(name))); }
+    /// <summary>The lines of &lt;world&gt;-events.jsonl (or -detail.jsonl) written so far.</summary>
+    public List<JObject> Events(string stem = "events") {
+        string path = PathOf("<world>-" + stem + ".jsonl");
+        return File.Exists(path) ? File.ReadLines(path).Where(l => l.Length > 0).Select(JObject.Parse).ToList() : new List<JObject>();
+    }
+    public List<JObject> Kind(string kind) { return Events().Concat(Events("detail")).Where(e => (string)e["kind"] == kind).ToList(); }
+    public T Spawn<T>(string prefab, float x = 12, float y = 30, float z = 10) { return ZNetScene.instance.Spawn(prefab, new Vector3(x, y, z)).GetComponent<T>(); }
+    public HitData Hit(Character attacker, float damage) {
+        return new HitData { m_attacker = attacker.GetComponent<ZNetView>().GetZDO().m_uid, m_damage = damage, m_hitType = attacker.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
+    }
+    public void Dispose() {
+        if (plugin != null) Object.Destroy(plugin);
+        Console.SetOut(console);
+    }
+}
