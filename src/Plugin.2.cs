@@ -86,7 +86,7 @@ namespace VikingStoryteller {
             // Each queue holds at most 2048 serialized lines. Further events are counted as
             // dropped, not written.
             if (queue.Count >= 2048) { dropped++; return; }
-            queue.Enqueue(JsonConvert.SerializeObject(e, WriteSettings));
+            queue.Enqueue(JsonConvert.SerializeObject(e, Formatting.None, WriteSettings));
         }
 
         private void Flush() {

@@ -23,6 +23,7 @@ sealed class GameHost : IDisposable {
         Paths.ConfigPath = this.root;
         dir = Path.Combine(this.root, "VikingStoryteller");
         player = Scene.Start(server, session);
+        Loop.Run(5); // the world loads before the plug-in's peers can say hello
         Console.SetOut(log);
     }
     public GameHost Load() { plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>(); return this; }
@@ -35,6 +36,12 @@ sealed class GameHost : IDisposable {
     }
     public string PathOf(string name) { return Path.Combine(dir, name.Replace("<world>", World)); }
     public JObject Json(string name) { return JObject.Parse(File.ReadAllText(PathOf(name))); }
+    /// <summary>Plays on until the latest status.json shows the value, and returns that status.</summary>
+    public JObject StatusShows(string field, object value) {
+        string path = PathOf("status.json");
+        RunUntil(() => File.Exists(path) && Json("status.json")[field]?.ToString() == value.ToString());
+        return Json("status.json");
+    }
     /// <summary>The lines of &lt;world&gt;-events.jsonl (or -detail.jsonl) written so far.</summary>
     public List<JObject> Events(string stem = "events") {
         string path = PathOf("<world>-" + stem + ".jsonl");
@@ -45,6 +52,18 @@ sealed class GameHost : IDisposable {
     public HitData Hit(Character attacker, float damage) {
         return new HitData { m_attacker = attacker.GetComponent<ZNetView>().GetZDO().m_uid, m_damage = damage, m_hitType = attacker.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
     }
+    /// <summary>A client connects: its character, owned by its peer id, joins the world, and it says hello with the given version.</summary>
+    public ZNetPeer Join(long uid, string account, out Player character, int version = 5) {
+        character = Spawn<Player>("Player");
+        var zdo = character.GetComponent<ZNetView>().GetZDO(); zdo.SetOwner(uid);
+        var peer = new ZNetPeer { m_uid = uid, m_socket = new PeerSocket(account), m_characterID = zdo.m_uid, m_playerName = "Guest " + uid };
+        ZNet.instance.m_peers.Add(peer);
+        Run(1);
+        peer.m_rpc.Deliver("ZenleTia_Hello_v1", version);
+        Run(1);
+        return peer;
+    }
+    public static string Token(ZNetPeer peer) { return peer.m_rpc.Sent<string>("ZenleTia_Accept_v1").Last().Split('|')[1]; }
     public void Dispose() {
         if (plugin != null) Object.Destroy(plugin);
         Console.SetOut(console);

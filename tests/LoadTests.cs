@@ -4,9 +4,8 @@ public class LoadTests {
     [Fact]
     public void LoadsWithEveryHookGroupAndWritesStatusAfterTheFirstCheckpoint() {
         using var host = new GameHost().Load();
-        host.RunUntil(() => System.IO.File.Exists(host.PathOf("status.json")));
+        var status = host.StatusShows("statsUiReady", true);
         Assert.Contains("[Info: Viking Storyteller] Viking Storyteller loaded.", host.Log);
-        var status = host.Json("status.json");
         foreach (var flag in new[] { "hooksReady", "dotHooksReady", "lootHooksReady", "ledgerHooksReady", "nativeMetricHooksReady", "statsUiReady" })
             Assert.True((bool)status[flag], flag);
         Assert.True(System.IO.File.Exists(host.PathOf("schema-v5.json")));
