@@ -63,6 +63,19 @@ sealed class GameHost : IDisposable {
         Run(1);
         return peer;
     }
+    /// <summary>On a client: the server's peer appears, hears the plug-in's hello and accepts it with the given version.</summary>
+    public ZNetPeer Connect(int version = 5) {
+        var server = new ZNetPeer { m_uid = 1, m_socket = new PeerSocket("server") };
+        ZNet.instance.m_peers.Add(server);
+        RunUntil(() => server.m_rpc.Sent<int>("ZenleTia_Hello_v1").Count > 0);
+        server.m_rpc.Deliver("ZenleTia_Accept_v1", World + "|" + Guid.NewGuid().ToString("N") + "|" + version);
+        return server;
+    }
+    /// <summary>Presses a key, or clicks a text in the window, and draws the frames that follow.</summary>
+    public IReadOnlyList<string> Press(KeyCode key) { Input.Press(key); Loop.Step(0.1f); return GUI.Shown.ToList(); }
+    public IReadOnlyList<string> Click(string text) { GUI.Click(text); Loop.Step(0.1f); Loop.Step(0.1f); return GUI.Shown.ToList(); }
+    /// <summary>The value the window shows beside a row's title.</summary>
+    public static string Row(IReadOnlyList<string> shown, string title) { int i = shown.ToList().IndexOf(title); return i < 0 ? null : shown[i + 1]; }
     public static string Token(ZNetPeer peer) { return peer.m_rpc.Sent<string>("ZenleTia_Accept_v1").Last().Split('|')[1]; }
     public void Dispose() {
         if (plugin != null) Object.Destroy(plugin);
