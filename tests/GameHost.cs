@@ -36,6 +36,12 @@ sealed class GameHost : IDisposable {
     }
     public string PathOf(string name) { return Path.Combine(dir, name.Replace("<world>", World)); }
     public JObject Json(string name) { return JObject.Parse(File.ReadAllText(PathOf(name))); }
+    /// <summary>Plays on until the latest checkpoint of &lt;world&gt;-stats.json shows the value at the path, and returns it.</summary>
+    public JToken StatsShow(string path, object value) {
+        string file = PathOf("<world>-stats.json");
+        RunUntil(() => File.Exists(file) && Json("<world>-stats.json").SelectToken(path)?.ToString() == value.ToString());
+        return Json("<world>-stats.json").SelectToken(path);
+    }
     /// <summary>Plays on until the latest status.json shows the value, and returns that status.</summary>
     public JObject StatusShows(string field, object value) {
         string path = PathOf("status.json");
