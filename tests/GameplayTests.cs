@@ -97,8 +97,8 @@ public class GameplayTests {
         Send(false); Send(true); Send(true); Send(false);
         host.Run(3);
         Assert.Equal(new[] { "afk_start", "afk_end" }, host.Events().Select(e => (string)e["kind"]).Where(k => k.StartsWith("afk")));
-        Assert.Equal(20.0, (double)host.StatsShow("players.steam_77.afkSeconds", 20));
-        Assert.Equal(20.0, (double)host.Json("<world>-stats.json").SelectToken("players.steam_77.activeSeconds"));
+        Assert.Equal(20.0, (double)host.StatsShow("players.steam_77.activeSeconds", 20));
+        Assert.Equal(20.0, (double)host.Json("<world>-stats.json").SelectToken("players.steam_77.afkSeconds"));
     }
 
     [Fact]

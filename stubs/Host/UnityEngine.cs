@@ -17,6 +17,8 @@ namespace UnityEngine {
         }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public static implicit operator bool(Object o) { return o != null; }
+        /// <summary>Every live behaviour of the type.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object { return Loop.behaviours.OfType<T>().Where(b => b != null).ToArray(); }
         /// <summary>Marks the object destroyed and sends OnDestroy, as Unity does at the end of the frame.</summary>
         public static void Destroy(Object obj) {
             if (obj == null) return;

@@ -521,8 +521,14 @@ public class Container : MonoBehaviour {
     public int m_width = 5, m_height = 2;
     public ZNetView m_nview;
     Inventory m_inventory;
+    /// <summary>The chest's items are kept in its ZDO: loaded when it wakes, saved when they change.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void Awake() { m_nview = GetComponent<ZNetView>(); m_inventory = new Inventory(name, null, m_width, m_height); }
+    void Awake() {
+        m_nview = GetComponent<ZNetView>(); m_inventory = new Inventory(name, null, m_width, m_height);
+        byte[] saved = m_nview.GetZDO().GetByteArray(ZDOVars.s_items);
+        if (saved != null) m_inventory.Load(new ZPackage(saved)); else Save();
+    }
+    public void Save() { var pkg = new ZPackage(); m_inventory.Save(pkg); m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray()); }
     public Inventory GetInventory() { return m_inventory; }
 }
 public class InventoryGrid : MonoBehaviour { }
