@@ -7,6 +7,29 @@ using Xunit;
 
 public class GameplayTests {
     [Fact]
+    public void HealthChangesAddUpDamageHealingAssistsAndLostCapacity() {
+        using var host = new GameHost().Load();
+        host.Join(77, "steam_77", out var guest);
+        var boar = host.Spawn<Character>("Boar");
+        boar.Damage(host.Hit(guest, 4));
+        boar.Damage(host.Hit(host.player, 8));
+        host.player.Damage(host.Hit(host.Spawn<Character>("Troll"), 30));
+        host.player.SetHealth(host.player.GetHealth() + 10);
+        host.player.SetMaxHealth(50);
+        host.Run(3);
+        Assert.Equal(4, host.Events("detail").Count(e => (string)e["kind"] == "health_change"));
+        Assert.DoesNotContain(host.Events("detail"), e => (string)e["cause"] == "maximum_health_clamp");
+        Assert.Equal(30.0, (double)host.StatsShow("players.local-host.healthCapacityLost", 30));
+        var stats = host.Json("<world>-stats.json")["players"];
+        Assert.Equal(1L, (long)stats["steam_77"]["assists"]);
+        Assert.Equal(4.0, (double)stats["steam_77"]["damageToCreatures"]);
+        Assert.Equal(1L, (long)stats["local-host"]["creatureKills"]);
+        Assert.Equal(6.0, (double)stats["local-host"]["damageToCreatures"]);
+        Assert.Equal(30.0, (double)stats["local-host"]["damageTaken"]);
+        Assert.Equal(10.0, (double)stats["local-host"]["healthRestored"]);
+    }
+
+    [Fact]
     public void ChoppingATreeWritesPlayerMetricsAndWorkSamples() {
         using var host = new GameHost().Load();
         host.Run(1);
