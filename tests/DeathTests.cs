@@ -51,17 +51,20 @@ public class DeathTests {
     }
 
     [Fact]
-    public void APoisonDeathNamesThePlayerWhoseHitPoisoned() {
+    public void PoisonAndBurningDeathsNameThePlayerWhoseHitAppliedThem() {
         using var host = new GameHost().Load();
         host.Run(1);
-        var boar = host.Spawn<Character>("Boar");
+        var poisoned = host.Spawn<Character>("Boar");
+        var burned = host.Spawn<Character>("Boar");
         var hit = host.Hit(host.player, 1); hit.m_poison = 30;
-        boar.Damage(hit);
-        for (int i = 0; i < 5; i++) boar.UpdateStatusEffects(1);
+        poisoned.Damage(hit);
+        hit = host.Hit(host.player, 1); hit.m_fire = 30;
+        burned.Damage(hit);
+        for (int i = 0; i < 5; i++) { poisoned.UpdateStatusEffects(1); burned.UpdateStatusEffects(1); }
         host.Run(3);
-        var death = host.Kind("creature_death").Single();
-        Assert.Equal("Poisoned", (string)death["cause"]);
-        Assert.Equal("local-host", (string)death["attacker"]["account"]);
+        var deaths = host.Kind("creature_death");
+        Assert.Equal(new[] { "Poisoned", "Burning" }, deaths.Select(d => (string)d["cause"]));
+        Assert.All(deaths, d => Assert.Equal("local-host", (string)d["attacker"]["account"]));
     }
 
     [Fact]
