@@ -54,6 +54,13 @@ sealed class GameHost : IDisposable {
         return File.Exists(path) ? File.ReadLines(path).Where(l => l.Length > 0).Select(JObject.Parse).ToList() : new List<JObject>();
     }
     public List<JObject> Kind(string kind) { return Events().Concat(Events("detail")).Where(e => (string)e["kind"] == kind).ToList(); }
+    /// <summary>Puts amount of a prefab's item into the inventory and returns its stack.</summary>
+    public static ItemDrop.ItemData Give(Inventory inventory, string prefab, int amount) {
+        inventory.AddItem(ZNetScene.instance.GetPrefab(prefab), amount);
+        return inventory.GetAllItems().First(i => i.m_shared.m_name == prefab);
+    }
+    /// <summary>The quantity of an item_ledger event's first item.</summary>
+    public static int Quantity(JObject e) { return (int)e["ledger"]["items"][0]["quantity"]; }
     public T Spawn<T>(string prefab, float x = 12, float y = 30, float z = 10) { return ZNetScene.instance.Spawn(prefab, new Vector3(x, y, z)).GetComponent<T>(); }
     public HitData Hit(Character attacker, float damage) {
         return new HitData { m_attacker = attacker.GetComponent<ZNetView>().GetZDO().m_uid, m_damage = damage, m_hitType = attacker.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };

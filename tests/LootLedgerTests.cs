@@ -5,12 +5,9 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 public class LootLedgerTests {
-    static ItemDrop.ItemData Give(Player player, string prefab, int amount) {
-        player.GetInventory().AddItem(ZNetScene.instance.GetPrefab(prefab), amount);
-        return player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == prefab);
-    }
+    static ItemDrop.ItemData Give(Player player, string prefab, int amount) { return GameHost.Give(player.GetInventory(), prefab, amount); }
     static JObject Ledger(GameHost host, string operation) { return host.Kind("item_ledger").Single(e => (string)e["ledger"]["operation"] == operation); }
-    static int Quantity(JObject e) { return (int)e["ledger"]["items"][0]["quantity"]; }
+    static int Quantity(JObject e) { return GameHost.Quantity(e); }
 
     [Fact]
     public void CreatureDropsArePickedUpWithTheirOriginAndPlayerDropsToo() {

@@ -7,14 +7,11 @@ using UnityEngine;
 using Xunit;
 
 public class ModAdapterTests {
-    static ItemDrop.ItemData Give(Inventory inventory, string prefab, int amount) {
-        inventory.AddItem(ZNetScene.instance.GetPrefab(prefab), amount);
-        return inventory.GetAllItems().First(i => i.m_shared.m_name == prefab);
-    }
+    static ItemDrop.ItemData Give(Inventory inventory, string prefab, int amount) { return GameHost.Give(inventory, prefab, amount); }
     static JObject Ledger(GameHost host, string integration, string operation) {
         return host.Kind("item_ledger").Single(e => (string)e["ledger"]["integration"] == integration && (string)e["ledger"]["operation"] == operation);
     }
-    static int Quantity(JObject e) { return (int)e["ledger"]["items"][0]["quantity"]; }
+    static int Quantity(JObject e) { return GameHost.Quantity(e); }
 
     [Fact]
     public void TidyChestsStashAndRestockAreRecorded() {
