@@ -30,12 +30,10 @@ namespace UnityEngine {
 
     public class GameObject : Object {
         internal readonly List<Component> components = new List<Component>();
-        internal readonly List<GameObject> children = new List<GameObject>();
         bool active = true;
         public GameObject(string name = "GameObject") { this.name = name; transform = AddComponent<Transform>(); }
         public Transform transform { get; }
         public GameObject gameObject => this;
-        public bool activeSelf => active;
         /// <summary>Components added to an inactive object wake when it is activated, as in Unity.</summary>
         public void SetActive(bool value) {
             if (active == value) return;
@@ -55,12 +53,8 @@ namespace UnityEngine {
             Loop.Send(c, "Awake");
         }
         public T GetComponent<T>() { return components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault(); }
-        public T GetComponentInChildren<T>() {
-            T own = GetComponent<T>();
-            return own != null ? own : children.Select(c => c.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
-        }
-        /// <summary>Makes this object a child of parent, as SetParent does.</summary>
-        public void SetParent(GameObject parent) { parent.children.Add(this); transform.parentObject = parent; }
+        /// <summary>Objects here have no children, so this looks at the object itself.</summary>
+        public T GetComponentInChildren<T>() { return GetComponent<T>(); }
     }
 
     public class Component : Object {
@@ -70,11 +64,11 @@ namespace UnityEngine {
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
     }
 
+    /// <summary>Every object here is a root: no parent, first among its siblings.</summary>
     public class Transform : Component {
-        internal GameObject parentObject;
         public Vector3 position { get; set; }
-        public Transform parent => parentObject == null ? null : parentObject.transform;
-        public int GetSiblingIndex() { return parentObject == null ? 0 : parentObject.children.IndexOf(gameObject); }
+        public Transform parent => null;
+        public int GetSiblingIndex() { return 0; }
     }
 
     public class Behaviour : Component { }
