@@ -49,9 +49,9 @@ public class Cached { public Entity entity; public float time; }
 
 /// <summary>Saved in &lt;world&gt;-state.json: the deaths already recorded, and the player deaths waiting for revenge.</summary>
 public class StoryState {
-    public Dictionary<string, string> deathIds = new Dictionary<string, string>();
-    public List<StoryEvent> deaths = new List<StoryEvent>();
-    public Dictionary<string, List<string>> links = new Dictionary<string, List<string>>();
+    public Dictionary<string, string> deathIds;
+    public List<StoryEvent> deaths;
+    public Dictionary<string, List<string>> links;
 }
 
 public class StoryModel {
@@ -65,7 +65,7 @@ public class StoryModel {
     public StoryModel(string world, StoryState saved, Action<StoryEvent> output) {
         this.world = world;
         this.output = output;
-        state = saved ?? new StoryState();
+        state = saved ?? new StoryState { deathIds = new Dictionary<string, string>(), deaths = new List<StoryEvent>(), links = new Dictionary<string, List<string>>() };
     }
 
     /// <summary>"userID:id" as ZDOID.ToString() writes it.</summary>

@@ -100,16 +100,19 @@ public class LifetimeTests {
 
     [Fact]
     public void AnUnreadableStateFileIsSetAsideAndCollectionStartsAfresh() {
-        string root = Path.Combine(Path.GetTempPath(), "vs-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(root, "VikingStoryteller"));
-        File.WriteAllText(Path.Combine(root, "VikingStoryteller", "4242-state.json"), "{ not json");
-        using var host = new GameHost(root: root).Load();
-        host.Run(1);
-        host.Spawn<Character>("Boar").Damage(host.Hit(host.player, 50));
-        host.Run(3);
-        var aside = Directory.GetFiles(host.dir, "4242-state.json.unreadable-*").Single();
-        Assert.Equal("{ not json", File.ReadAllText(aside));
-        Assert.Single(host.Kind("creature_death"));
+        foreach (string broken in new[] { "{ not json", "{\"deathIds\":{\"1:2\":" }) {
+            string root = Path.Combine(Path.GetTempPath(), "vs-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "VikingStoryteller"));
+            File.WriteAllText(Path.Combine(root, "VikingStoryteller", "4242-state.json"), broken);
+            using var host = new GameHost(root: root).Load();
+            host.Run(1);
+            host.Spawn<Character>("Boar").Damage(host.Hit(host.player, 50));
+            host.Run(3);
+            var aside = Directory.GetFiles(host.dir, "4242-state.json.unreadable-*").Single();
+            Assert.Equal(broken, File.ReadAllText(aside));
+            Assert.Single(host.Kind("creature_death"));
+            host.StatusShows("checkpointFailures", 1);
+        }
     }
 
     [Fact]
