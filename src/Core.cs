@@ -29,13 +29,6 @@ public class StatsView {
 	/// Returns null for null stats. Metric keys split as category/operation/name; a key without a
 	/// third part uses the whole key as its name.
 	/// </summary>
-	/// <summary>
-	/// An empty search matches every metric; otherwise the text is found, ignoring case, in the
-	/// metric's name, category or operation.
-	/// </summary>
-	public static bool Matches(DisplayMetric m, string search) {
-		return string.IsNullOrEmpty(search) || new[] { m.name, m.category, m.operation }.Any(t => t != null && t.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0);
-	}
 	public static StatsView From(PlayerStats s, string since) {
 		if (s == null) return null;
 		var all = s.gameMetrics == null || s.gameMetrics.values == null ? new DisplayMetric[0] :
@@ -60,6 +53,13 @@ public class StatsView {
 			snapshot = s.latestSnapshot, snapshotUtc = s.latestSnapshotUtc,
 			metrics = all.Take(384).ToArray(),
 			omittedMetrics = Math.Max(0, all.Length - 384) };
+	}
+	/// <summary>
+	/// An empty search matches every metric; otherwise the text is found, ignoring case, in the
+	/// metric's name, category or operation.
+	/// </summary>
+	public static bool Matches(DisplayMetric m, string search) {
+		return string.IsNullOrEmpty(search) || new[] { m.name, m.category, m.operation }.Any(t => t != null && t.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0);
 	}
 }
 
