@@ -521,7 +521,7 @@ public class Container : MonoBehaviour {
     public int m_width = 5, m_height = 2;
     public ZNetView m_nview;
     Inventory m_inventory;
-    /// <summary>The chest's items are kept in its ZDO: loaded when it wakes, saved when they change.</summary>
+    /// <summary>The chest's items are kept in its ZDO: loaded when it wakes (saved there first if it has none); whoever changes them calls Save.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Awake() {
         m_nview = GetComponent<ZNetView>(); m_inventory = new Inventory(name, null, m_width, m_height);
