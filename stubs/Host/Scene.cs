@@ -7,8 +7,9 @@ using UnityEngine;
 public static class Scene {
     public static Player Start(bool server, long session, long worldUid = 4242) {
         Loop.Clear();
-        var net = new GameObject("_NetScene").AddComponent<ZNet>(); net.m_isServer = server;
-        new ZDOMan(session); new ZNetScene(); new WorldGenerator(new World { m_uid = worldUid, m_name = "Midgard" });
+        var world = new World { m_uid = worldUid, m_name = "Midgard" };
+        var net = new GameObject("_NetScene").AddComponent<ZNet>(); net.m_isServer = server; net.m_worldName = world.m_name;
+        new ZDOMan(session); new ZNetScene(); new WorldGenerator(world);
         new Game(); new ObjectDB(); new ZInput();
         Player.m_localPlayer = null;
         var scene = ZNetScene.instance;
