@@ -154,11 +154,10 @@ namespace UnityEngine {
         public static Color white => new Color(1, 1, 1);
     }
     public enum FontStyle { Normal, Bold }
+    /// <summary>Nothing is drawn here, so a texture keeps no pixels.</summary>
     public class Texture2D : Object {
-        readonly Color[] pixels;
-        readonly int width;
-        public Texture2D(int width, int height) { this.width = width; pixels = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
+        public Texture2D(int width, int height) { }
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
     public class Sprite : Object { }

@@ -467,8 +467,8 @@ public class Ragdoll : MonoBehaviour {
 
 public class Inventory {
     readonly List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>();
-    readonly string name; readonly int width, height;
-    public Inventory(string name, Sprite bkg, int w, int h) { this.name = name; width = w; height = h; }
+    readonly int width, height;
+    public Inventory(string name, Sprite bkg, int w, int h) { width = w; height = h; }
     public List<ItemDrop.ItemData> GetAllItems() { return items; }
     public List<ItemDrop.ItemData> GetEquippedItems() { return items.Where(i => i.m_equipped).ToList(); }
     public float GetTotalWeight() { return items.Sum(i => i.m_shared.m_weight * i.m_stack); }
