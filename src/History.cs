@@ -107,6 +107,8 @@ public static class History {
         into.activeSeconds += from.activeSeconds; into.afkSeconds += from.afkSeconds; into.placements += from.placements; into.emotes += from.emotes;
         into.hasDamage |= from.hasDamage; into.hasActivity |= from.hasActivity; into.hasActions |= from.hasActions;
         foreach (var kv in from.native) { into.native.TryGetValue(kv.Key, out double old); into.native[kv.Key] = old + kv.Value; }
+        // Creature counts add too, under the same 32-name cap as in Add.
+        foreach (var kv in from.creatures) { string creature = into.creatures.ContainsKey(kv.Key) || into.creatures.Count < 32 ? kv.Key : "Other"; into.creatures.TryGetValue(creature, out long old); into.creatures[creature] = old + kv.Value; }
     }
 
     /// <summary>Days older than the kept window are folded into their month; months older than the kept window are dropped.</summary>
