@@ -45,7 +45,7 @@ namespace VikingStoryteller
             // A source report may arrive after the drop it created; drops already recorded for
             // this source, spawned no earlier than 1 unit before it, are back-filled here.
             foreach (LootDropRecord d in state.drops.Values.Where(d => d.creature == null && d.report.source == r.drop && d.report.gameTime >= r.gameTime - 1)) d.creature = creature;
-            Drain(r.gameTime, false); Trim(r.gameTime); return true;
+            Drain(r.gameTime, false); Trim(ZNet.instance.GetTimeSeconds()); return true;
         }
         private bool Once(LootReport r)
         {
@@ -63,7 +63,7 @@ namespace VikingStoryteller
             if (source != null && (source.player || source.id != r.source && !state.sources.ContainsKey(r.source))) source = null;
             state.drops[r.drop] = new LootDropRecord { report = r, creature = source, remaining = r.quantity };
             Emit(r, "loot_spawned", source, null, new LootInfo { drop = r.drop, item = r.item, quantity = r.quantity, source = source, integration = r.integration, origin = source == null ? "unknown" : "observed_creature_drop", spawnEvent = r.id });
-            Drain(r.gameTime, false); Trim(r.gameTime); return true;
+            Drain(r.gameTime, false); Trim(ZNet.instance.GetTimeSeconds()); return true;
         }
         public bool Acquire(LootReport r, Entity player, string reporter)
         {
@@ -72,7 +72,7 @@ namespace VikingStoryteller
             // to make room.
             if (pending.Count >= 128) Complete(pending[0]);
             pending.Add(new Pending { report = r, player = player, reporter = reporter, until = r.gameTime + 5 });
-            Drain(r.gameTime, false); Trim(r.gameTime); return true;
+            Drain(r.gameTime, false); Trim(ZNet.instance.GetTimeSeconds()); return true;
         }
         public bool PlayerDrop(LedgerReport r, Entity player)
         {
@@ -82,7 +82,7 @@ namespace VikingStoryteller
             // The player's drop is recorded with the player as creature so a later pickup of it is
             // labelled as a player drop; no spawn event is emitted for it.
             state.drops[r.to.id] = new LootDropRecord { report = spawn, creature = player, remaining = c.quantity };
-            Drain(r.gameTime, false); Trim(r.gameTime); return true;
+            Drain(r.gameTime, false); Trim(ZNet.instance.GetTimeSeconds()); return true;
         }
         public void Drain(double now, bool force)
         {
