@@ -168,7 +168,7 @@ namespace VikingStoryteller {
                     pendingEvents = lines.Count, pendingDetail = detailLines.Count,
                     workAccepted = workAccepted, workSummaries = workSummaries,
                     connectedWorkVersion = System.Linq.Enumerable.Count(connections.Values, connection => connection.active && connection.workVersion > 0),
-                    pendingWork = workBuffer.dropped,
+                    pendingWork = workBuffer.Count,
                     notice = "Owner-reported observations are not anti-cheat proof. Damage percentages cover recorded encounter damage only, not guaranteed full coverage. AFK is a client input heuristic; native counters are separate from verified combat. No automatic announcements or roasts."
                 });
                 checkpointWriter.Start(directory, snapshots, captureUtc);
