@@ -79,6 +79,9 @@ namespace VikingStoryteller
           var bestServer = assembly.GetType("BestAutoSort.Tx.ServerChestManager");
           if (bestServer != null)
           {
+            // The chest service's result is kept, so "active" means every part found was patched
+            // and a changed signature in either part shows up in the status.
+            string chestLedger = bestLedger;
             bestLedger = "unsupported";
             var process = AccessTools.Method(bestServer, "ProcessRequest");
             var commit = AccessTools.Method(bestServer, "CommitResult");
@@ -91,7 +94,7 @@ namespace VikingStoryteller
                 finalizer: new HarmonyMethod(typeof(Plugin), nameof(EndBestServerTransaction)));
               ledgerHarmony.Patch(commit,
                 postfix: new HarmonyMethod(typeof(Plugin), nameof(AfterBestServerCommit)));
-              bestLedger = "active";
+              if (chestLedger != "unsupported") bestLedger = "active";
             }
           }
           var best = assembly.GetType("BestAutoSort.Runtime.NearbyResourceService");
