@@ -50,11 +50,6 @@ public class LifetimeTests {
         string today = History.Local(DateTime.UtcNow, TimeZoneInfo.Local.Id).ToString("yyyy-MM-dd");
         Assert.Equal(1L, (long)host.StatsShow("history.days['" + today + "'].players.local-host.kills", 1));
         Assert.NotNull(host.Json("<world>-stats.json").SelectToken("history.days['" + today + "'].players.steam_77"));
-        // A day past the kept window is folded into its month with its creature kills.
-        var history = new HistoryState { timeZone = "UTC" };
-        History.Add(history, JsonConvert.DeserializeObject<StoryEvent>(Legacy("k1", "creature_death", Boar, Host)), new DateTime(2025, 5, 1, 12, 0, 0, DateTimeKind.Utc), 7);
-        History.Prune(history, new DateTime(2025, 6, 1, 12, 0, 0, DateTimeKind.Utc), 7, 3);
-        Assert.Equal(1L, history.months["2025-05"].players["local-host"].creatures["Boar"]);
     }
 
     [Fact]

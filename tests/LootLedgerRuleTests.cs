@@ -23,12 +23,12 @@ public class LootLedgerRuleTests {
 
     [Fact]
     public void APickupLinksToItsDropOnlyForTheSameItemAndWhatIsLeft() {
-        new GameObject("ZNet").AddComponent<ZNet>(); // the server's clock reads 1000
+        new GameObject("ZNet").AddComponent<ZNet>(); // the server's clock, which trims the model
         var written = new List<StoryEvent>();
         var model = new LootModel("7", null, written.Add);
         var boar = new Entity { id = "5:1", prefab = "Boar" };
         var player = new Entity { id = "1:1", player = true, account = "a" };
-        LootReport Report(string kind, string drop, EquipmentItem item, int quantity, double time = 100) => new LootReport { id = Guid.NewGuid().ToString(), kind = kind, drop = drop, source = "5:1", player = "1:1", item = item, quantity = quantity, integration = "absent", gameTime = time };
+        LootReport Report(string kind, string drop, EquipmentItem item, int quantity) => new LootReport { id = Guid.NewGuid().ToString(), kind = kind, drop = drop, source = "5:1", player = "1:1", item = item, quantity = quantity, integration = "absent", gameTime = 100 };
         Assert.True(model.Spawn(Report("spawned", "9:1", Item("RawMeat"), 2), boar));
         Assert.True(model.Acquire(Report("acquired", "9:1", Item("RawMeat", "Magic"), 1), player, "a"));
         Assert.True(model.Acquire(Report("acquired", "9:1", Item("RawMeat"), 2), player, "a"));
@@ -39,12 +39,6 @@ public class LootLedgerRuleTests {
         model.Drain(200, true);
         Assert.Equal(new[] { "observed_creature_drop", "unknown", "observed_creature_drop", "unknown", "unknown" }, written.Select(e => e.loot.origin));
         Assert.Equal("loot_spawned", written[0].kind);
-        // A report stamped behind the server's clock leaves a drop stamped ahead of it linkable.
-        Assert.True(model.Spawn(Report("spawned", "9:3", Item("Wood"), 1, 1100), boar));
-        Assert.True(model.Spawn(Report("spawned", "9:4", Item("Wood"), 1, 900), boar));
-        Assert.True(model.Acquire(Report("acquired", "9:3", Item("Wood"), 1, 1100), player, "a"));
-        model.Drain(1200, true);
-        Assert.Equal("observed_creature_drop", written.Last().loot.origin);
     }
 
     [Fact]

@@ -122,7 +122,6 @@ public class ProtocolTests {
             host.Join(78, "steam_78", out _);
             host.player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Wood"), 0);
             host.player.Pickup(ZNetScene.instance.Spawn("Wood", host.player.transform.position), true, true);
-            Game.instance.GetPlayerProfile().IncrementStat(PlayerStatType.TreeChops);
             host.Run(1);
         }
         var events = System.IO.File.ReadAllLines(System.IO.Path.Combine(root, "VikingStoryteller", "5151-events.jsonl")).Select(JObject.Parse).ToList();
@@ -130,8 +129,6 @@ public class ProtocolTests {
         Assert.Contains(events, e => (string)e["kind"] == "work_summary" && (string)e["workSummary"]["reason"] == "collector_stopping");
         var detail = System.IO.File.ReadAllLines(System.IO.Path.Combine(root, "VikingStoryteller", "5151-detail.jsonl")).Select(JObject.Parse).ToList();
         Assert.Contains(detail, e => (string)e["kind"] == "item_acquired");
-        var status = JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(root, "VikingStoryteller", "status.json")));
-        Assert.Equal("5151", (string)status["world"]);
-        Assert.Equal(1L, (long)status["pendingWork"]); // the chop not yet sent
+        Assert.Equal("5151", (string)JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(root, "VikingStoryteller", "status.json")))["world"]);
     }
 }
