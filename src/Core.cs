@@ -225,8 +225,7 @@ public class WorkModel {
 		// After a restart, the window is closed at the last checkpoint time, or at its own start
 		// when no checkpoint parses, so downtime is not counted as interval.
 		if (reason == "recovered_after_restart") {
-			DateTime last; var checkpoint = DateTime.TryParse(state.checkpointUtc, out last) ? last.ToUniversalTime() : DateTime.Parse(w.startedUtc).ToUniversalTime();
-			utc = checkpoint;
+			DateTime last; utc = DateTime.TryParse(state.checkpointUtc, out last) ? last.ToUniversalTime() : DateTime.Parse(w.startedUtc).ToUniversalTime();
 		}
 		double seconds = Math.Max(0, (utc.ToUniversalTime() - DateTime.Parse(w.startedUtc).ToUniversalTime()).TotalSeconds);
 		return new WorkSummary { startedUtc = w.startedUtc, endedUtc = utc.ToUniversalTime().ToString("o"), intervalSeconds = seconds,

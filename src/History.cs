@@ -44,8 +44,7 @@ public static class History {
     }
 
     public static void Add(HistoryState state, StoryEvent e, DateTime now, int keepDays) {
-    var observed = DateTime.TryParse(e.observedUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var utc);
-        if (!observed) return;
+        if (!DateTime.TryParse(e.observedUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var utc)) return;
         var local = Local(utc, state);
         // The window is keepDays local days ending today; keepDays 7 keeps today and the six days
         // before it, so anything older is counted in omittedLateEvents.

@@ -185,10 +185,9 @@ namespace VikingStoryteller
     {
       // EpicLoot data is read for this one item only.
       var report = epicAdapter.Read(new []{d}, epicLootReporting.Value);
-      var item = report.items.FirstOrDefault() ?? new EquipmentItem{
+      return report.items.FirstOrDefault() ?? new EquipmentItem{
         prefab = d.m_dropPrefab == null ? Clean(d.m_shared.m_name) : d.m_dropPrefab.name,
         quality = d.m_quality, rarity = "Unknown", effects = new EnchantmentInfo[0]};
-      return item;
     }
 
     private Dictionary<string, LedgerStack> LedgerSnapshot(Inventory inv)

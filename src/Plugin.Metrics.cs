@@ -22,17 +22,14 @@ namespace VikingStoryteller
             try
             {
                 if (RawProfileStats == null) throw new Exception("Missing raw profile stats field");
-                string method;
                 foreach (string name in new[] { "IncrementStat", "SetStat" })
                 {
-                    method = name;
-                    metricHarmony.Patch(AccessTools.Method(typeof(PlayerProfile), method), prefix: new HarmonyMethod(typeof(Plugin), "BeforeNativeStat"),
+                    metricHarmony.Patch(AccessTools.Method(typeof(PlayerProfile), name), prefix: new HarmonyMethod(typeof(Plugin), "BeforeNativeStat"),
                         postfix: new HarmonyMethod(typeof(Plugin), "AfterNativeStat"));
                 }
                 foreach (string name in NamedStatFields.Keys)
                 {
-                    method = name;
-                    metricHarmony.Patch(AccessTools.Method(typeof(PlayerProfile), method), prefix: new HarmonyMethod(typeof(Plugin), "BeforeNamedStat"),
+                    metricHarmony.Patch(AccessTools.Method(typeof(PlayerProfile), name), prefix: new HarmonyMethod(typeof(Plugin), "BeforeNamedStat"),
                         postfix: new HarmonyMethod(typeof(Plugin), "AfterNamedStat"));
                 }
                 nativeMetricHooksReady = true;

@@ -438,7 +438,7 @@ namespace VikingStoryteller {
             // AFK transition events fire only when the state changes. The first report on a
             // connection emits afk_start only if it is AFK. The local host passes no connection
             // and emits none.
-            if (connection != null && Nullable.Equals(connection.afk, activity.afk) == false && (connection.afk.HasValue || activity.afk))
+            if (connection != null && connection.afk != activity.afk && (connection.afk.HasValue || activity.afk))
                 WriteEvent(new StoryEvent { id = Guid.NewGuid().ToString(), world = world, kind = activity.afk ? "afk_start" : "afk_end",
                     observedUtc = DateTime.UtcNow.ToString("o"), gameTime = ZNet.instance.GetTimeSeconds(),
                     victim = player, evidence = "client input estimate; observed on 15-second reporting interval" });

@@ -163,10 +163,10 @@ public partial class Plugin : BaseUnityPlugin {
   }
   // Per-connection sequence and rate tables are pruned together with the connection, so a reused
   // slot never inherits counters.
-  foreach(ZRpc rpc in connections.Keys.Where(rpc=>rpc.IsConnected()==false).ToArray()){if(server)SessionEnded(connections[rpc],"connection_removed");connections.Remove(rpc);lootSequences.Remove(rpc);lootRates.Remove(rpc);ledgerSequences.Remove(rpc);ledgerRates.Remove(rpc);}
+  foreach(ZRpc rpc in connections.Keys.Where(rpc=>!rpc.IsConnected()).ToArray()){if(server)SessionEnded(connections[rpc],"connection_removed");connections.Remove(rpc);lootSequences.Remove(rpc);lootRates.Remove(rpc);ledgerSequences.Remove(rpc);ledgerRates.Remove(rpc);}
   // On the client, losing the accepted server drops the token and every pending queue, so nothing
   // is sent to a different server.
-  if(!server && (acceptedServer==null || !peers.Any(peer=>peer.IsReady()==true && peer.m_rpc==acceptedServer))){if(acceptedServer!=null){ResetStatsUI();ResetSnapshots();}acceptedServer=null;token=null;outgoing.Clear();healthQueue.Clear();actionQueue.Clear();metricBuffer.Clear();workBuffer.Clear();serverWork=false;serverMetrics=false;serverTelemetry=false;serverLoot=false;lootQueue.Clear();ledgerQueue.Clear();ledgerSequence=0;activityClock.Reset();}
+  if(!server && (acceptedServer==null || !peers.Any(peer=>peer.IsReady() && peer.m_rpc==acceptedServer))){if(acceptedServer!=null){ResetStatsUI();ResetSnapshots();}acceptedServer=null;token=null;outgoing.Clear();healthQueue.Clear();actionQueue.Clear();metricBuffer.Clear();workBuffer.Clear();serverWork=false;serverMetrics=false;serverTelemetry=false;serverLoot=false;lootQueue.Clear();ledgerQueue.Clear();ledgerSequence=0;activityClock.Reset();}
   if(server)TickWork();
   SendTelemetry();
   SendMetrics();
