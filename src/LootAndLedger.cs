@@ -119,10 +119,10 @@ namespace VikingStoryteller
             foreach (string s in state.drops.Where(x=>now-x.Value.report.gameTime>Lifetime || x.Value.report.gameTime>now+120).Select(x=>x.Key).ToArray()) state.drops.Remove(s);
             foreach (string s in state.seen.Where(x=>now-x.Value>Lifetime || x.Value>now+120).Select(x=>x.Key).ToArray()) state.seen.Remove(s);
             // Then each map is cut to its cap by removing the oldest entries; seen ids keep twice
-            // Capacity (8192) so dedupe outlives the records.
+            // Capacity so dedupe outlives the records.
             foreach (string s in state.sources.OrderBy(x=>x.Value.time).Take(Math.Max(0, state.sources.Count - Capacity)).Select(x=>x.Key).ToArray()) state.sources.Remove(s);
             foreach (string s in state.drops.OrderBy(x=>x.Value.report.gameTime).Take(Math.Max(0, state.drops.Count - Capacity)).Select(x=>x.Key).ToArray()) state.drops.Remove(s);
-            foreach (string s in state.seen.OrderBy(x=>x.Value).Take(Math.Max(0, state.seen.Count - 8192)).Select(x=>x.Key).ToArray()) state.seen.Remove(s);
+            foreach (string s in state.seen.OrderBy(x=>x.Value).Take(Math.Max(0, state.seen.Count - 2 * Capacity)).Select(x=>x.Key).ToArray()) state.seen.Remove(s);
         }
         private class Pending { public LootReport report; public Entity player; public string reporter; public double until; }
     }
