@@ -187,10 +187,10 @@ public class WorkModel {
 	}
 	public void Add(WorkWindow w, WorkSample s, string eventId, string locationEvidence) {
 		if (w == null) return;
-		string key = s.category + "/" + s.name + "/" + WorkBuffer.Site(s.x,s.y,s.z); WorkSite ss;
+		string key = s.category + "/" + s.name + "/" + WorkBuffer.Site(s.x,s.y,s.z); WorkSite site;
 		// Merging keeps the earliest first time and the latest last time. Past 256 distinct sites,
 		// new sites are counted in siteOverflow but still add evidence bins below.
-		if (w.sites.TryGetValue(key, out ss)) { ss.count += s.count; ss.firstGameTime = Math.Min(ss.firstGameTime, s.firstTime); ss.lastGameTime = Math.Max(ss.lastGameTime, s.lastTime); }
+		if (w.sites.TryGetValue(key, out site)) { site.count += s.count; site.firstGameTime = Math.Min(site.firstGameTime, s.firstTime); site.lastGameTime = Math.Max(site.lastGameTime, s.lastTime); }
 		else if (w.sites.Count < 256) w.sites[key] = new WorkSite { cell = WorkBuffer.Site(s.x,s.y,s.z), category = s.category, unit = s.unit, name = s.name, count = s.count, firstGameTime = s.firstTime, lastGameTime = s.lastTime, x = s.x, y = s.y, z = s.z, locationEvidence = locationEvidence };
 		else w.siteOverflow++;
 		HashSet<long> bins; if (!w.evidenceBins.TryGetValue(s.category, out bins)) w.evidenceBins[s.category] = bins = new HashSet<long>();

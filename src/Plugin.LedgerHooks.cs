@@ -97,22 +97,22 @@ namespace VikingStoryteller
               if (chestLedger != "unsupported") bestLedger = "active";
             }
           }
-          var best = assembly.GetType("BestAutoSort.Runtime.NearbyResourceService");
-          if (best != null)
+          var bestResources = assembly.GetType("BestAutoSort.Runtime.NearbyResourceService");
+          if (bestResources != null)
           {
             // The requirement entry point opens the scope first and closes it
             // last, so the per-inventory removals below nest inside it.
-            var consume = AccessTools.Method(best, "ConsumeRequirements");
-            var takeExact = AccessTools.Method(best, "RemoveFromInventory",
+            var consume = AccessTools.Method(bestResources, "ConsumeRequirements");
+            var removeFromInventory = AccessTools.Method(bestResources, "RemoveFromInventory",
               new Type[]{typeof(Inventory),typeof(string),typeof(int),typeof(int),typeof(Container)});
-            if (consume != null && takeExact != null)
+            if (consume != null && removeFromInventory != null)
             {
               // First priority on the prefix and last on the finalizer make this scope wrap the
               // per-inventory scopes and any other mods' patches.
               ledgerHarmony.Patch(consume,
                 prefix: new HarmonyMethod(typeof(Plugin), nameof(EnterBestResources)){priority = Priority.First},
                 finalizer: new HarmonyMethod(typeof(Plugin), nameof(EndLedgerScope)){priority = Priority.Last});
-              ledgerHarmony.Patch(takeExact,
+              ledgerHarmony.Patch(removeFromInventory,
                 prefix: new HarmonyMethod(typeof(Plugin), nameof(EnterBestChestConsumption)),
                 finalizer: new HarmonyMethod(typeof(Plugin), nameof(EndLedgerScope)));
             }

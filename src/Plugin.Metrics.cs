@@ -189,10 +189,10 @@ namespace VikingStoryteller
                 // envelope is rejected; c.metricsSequence is only advanced once every later check
                 // has passed.
                 if (env == null || env.protocol != 3 || env.token != c.token || env.world != world || env.sequence <= c.metricsSequence || env.report == null || env.report.changes == null || env.report.changes.Length > 32) { rejected++; return; }
-                MetricReport report = env.report; Entity victim = Lookup(report.player);
+                MetricReport report = env.report; Entity player = Lookup(report.player);
                 // The reported character must be the peer's own character and an owned player
                 // entity with an account, so one client cannot file counters for another.
-                if (report.player != peer.m_characterID.ToString() || victim == null || !victim.player || victim.owner != peer.m_uid || string.IsNullOrEmpty(victim.account)) { rejected++; return; }
+                if (report.player != peer.m_characterID.ToString() || player == null || !player.player || player.owner != peer.m_uid || string.IsNullOrEmpty(player.account)) { rejected++; return; }
                 float now = Time.realtimeSinceStartup;
                 // Fixed ten-second window per connection, reset lazily on the first report after
                 // it expires rather than by a timer.
@@ -215,8 +215,8 @@ namespace VikingStoryteller
                 // be an empty heartbeat.
                 if (report.changes.Length == 0 && env.workVersion == 0) { rejected++; return; }
                 c.metricsSequence = env.sequence;
-                RecordMetrics(victim, report, peer.m_socket.GetHostName());
-                if (env.workVersion == 1) RecordWork(victim, env.work, peer.m_socket.GetHostName());
+                RecordMetrics(player, report, peer.m_socket.GetHostName());
+                if (env.workVersion == 1) RecordWork(player, env.work, peer.m_socket.GetHostName());
             }
             catch { rejected++; }
         }
@@ -297,15 +297,15 @@ namespace VikingStoryteller
                 // optional but must pass its own validation when present.
                 if (env == null || env.protocol != 3 || env.world != world || env.token != c.token || env.sequence <= c.snapshotSequence || !SnapshotRules.Valid(env.snapshot, ZNet.instance.GetTimeSeconds())
                         || (env.equipment != null && !EquipmentRules.Valid(env.equipment))) { rejected++; return; }
-                PlayerSnapshot s = env.snapshot; Entity victim = Lookup(s.player);
-                if (s.player != peer.m_characterID.ToString() || victim == null || !victim.player || victim.owner != peer.m_uid || string.IsNullOrEmpty(victim.account)) { rejected++; return; }
+                PlayerSnapshot s = env.snapshot; Entity player = Lookup(s.player);
+                if (s.player != peer.m_characterID.ToString() || player == null || !player.player || player.owner != peer.m_uid || string.IsNullOrEmpty(player.account)) { rejected++; return; }
                 float now = Time.realtimeSinceStartup;
                 // Sixty-second window allowing 40 snapshots per connection. The counter is raised
                 // before the comparison, so the 41st is rejected.
                 if (now - c.snapshotWindow >= 60f) { c.snapshotWindow = now; c.snapshotsReceived = 0; }
                 if (++c.snapshotsReceived > 40) { rejected++; return; }
                 c.snapshotSequence = env.sequence;
-                RecordSnapshot(victim, s, peer.m_socket.GetHostName(), c, env.equipment);
+                RecordSnapshot(player, s, peer.m_socket.GetHostName(), c, env.equipment);
             }
             catch { rejected++; }
         }
