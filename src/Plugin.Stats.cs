@@ -34,8 +34,8 @@ namespace VikingStoryteller {
                 ZNetPeer peer = Peer(rpc); Connection connection;
                 if (!Server() || !collect.Value || telemetry == null || peer == null || !connections.TryGetValue(rpc, out connection) ||
                     connection.version < 3 || connection.token == null || json == null || json.Length > 4096) { rejected++; return; }
-                StatsRequest request = JsonConvert.DeserializeObject<StatsRequest>(json, JsonSettings); Guid guid;
-                if (request == null || request.protocol != 3 || request.world != world || request.token != connection.token || !Guid.TryParse(request.id, out guid)) { rejected++; return; }
+                StatsRequest request = JsonConvert.DeserializeObject<StatsRequest>(json, JsonSettings);
+                if (request == null || request.protocol != 3 || request.world != world || request.token != connection.token || !Guid.TryParse(request.id, out _)) { rejected++; return; }
                 float now = Time.realtimeSinceStartup;
                 if (now - connection.uiWindow >= 10f) { connection.uiWindow = now; connection.uiRequests = 0; }
                 if (++connection.uiRequests > 4) { rejected++; return; }
